@@ -1,0 +1,68 @@
+using System;
+using System.IO;
+using Lantevan.VipNetSdk.Internal.Native;
+using Lantevan.VipNetSdk.Internal.Native.Types;
+using Xunit;
+
+namespace Lantevan.VipNetSdk.Tests
+{
+	/// <summary>
+	/// A temporary node folder, made the current directory, with the key set of two users unpacked into it
+	/// and a user context opened on it. The current directory is the process's, so the tests share one
+	/// collection and do not run in parallel.
+	/// </summary>
+	public class NodeFixture : IDisposable
+	{
+		public const string OwnId = "11110001";
+
+		public const string OtherId = "11110002";
+
+		public const string Password = "secret";
+
+		private readonly string previousFolder = Directory.GetCurrentDirectory();
+
+		public NodeFixture()
+		{
+			Folder = Path.Combine(Path.GetTempPath(), "tcc-node-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Folder);
+			Directory.SetCurrentDirectory(Folder);
+			WriteDistributive("keys.dst", OwnId);
+			NativeApi.UnpackKeySetDistributive("keys.dst",
+				new PathNames { KeysFolder = Folder }, KeySetDistributiveUnpackOptions.None);
+			Context = Open();
+		}
+
+		public string Folder { get; }
+
+		internal UserContextInternal Context { get; }
+
+		/// <summary>
+		/// A key set distributive of both users; they share the alias "office".
+		/// </summary>
+		public static void WriteDistributive(string path, string ownId)
+		{
+			File.WriteAllText(path, ownId + " " + Password + "\n" +
+				OwnId + ";Ivanov Ivan;ivanov;office\n" +
+				OtherId + ";Petrov Petr;petrov;office\n");
+		}
+
+		internal UserContextInternal Open()
+		{
+			var context = new UserContextInternal();
+			NativeApi.InitializeUserContext(context, Password);
+			return context;
+		}
+
+		public void Dispose()
+		{
+			NativeApi.CloseUserContext(Context);
+			Directory.SetCurrentDirectory(previousFolder);
+			Directory.Delete(Folder, true);
+		}
+	}
+
+	[CollectionDefinition("Node")]
+	public class NodeCollection : ICollectionFixture<NodeFixture>
+	{
+	}
+}
