@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using Lantevan.VipNetSdk.Internal.Native;
 using Lantevan.VipNetSdk.Internal.Native.Types;
 using Xunit;
@@ -44,6 +45,17 @@ namespace Lantevan.VipNetSdk.Tests
 			File.WriteAllText(path, ownId + " " + Password + "\n" +
 				OwnId + ";Ivanov Ivan;ivanov;office\n" +
 				OtherId + ";Petrov Petr;petrov;office\n");
+		}
+
+		/// <summary>
+		/// The text of a buffer the library handed out, which is freed.
+		/// </summary>
+		internal static string ReadText(NativeBuffer buffer)
+		{
+			using (buffer)
+			{
+				return Encoding.UTF8.GetString(buffer.ReadData());
+			}
 		}
 
 		internal UserContextInternal Open()

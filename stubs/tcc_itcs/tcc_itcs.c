@@ -333,3 +333,106 @@ int EXT_HashData(Ctx *ctx, const unsigned char *data, int n, unsigned char *hash
 	*hashSize = 32;
 	return 0;
 }
+
+int EXT_GetOwnID(Ctx *ctx, char *id)
+{
+	Keys *k = KEYS(ctx);
+	if (!k)
+	{
+		return E_CONTEXT;
+	}
+	memcpy(id, k->own, 9);
+	return 0;
+}
+
+int EXT_GetUserIDList(Ctx *ctx, void **p, int *n)
+{
+	Keys *k = KEYS(ctx);
+	Buf b = { 0 };
+	if (!k)
+	{
+		return E_CONTEXT;
+	}
+	for (int i = 0; i < k->n; i++)
+	{
+		addz(&b, k->user[i].id);
+	}
+	add(&b, "", 1);
+	return give(&b, p, n);
+}
+
+/* Writes the first alias (246 bytes at most) and the name (57) of an id. */
+int EXT_GetUserAlias(Ctx *ctx, const char *id, char *alias, char *name)
+{
+	Keys *k = KEYS(ctx);
+	User *u = k ? by_id(k, id) : NULL;
+	const char *p = u ? u->aliases : NULL;
+	if (!u)
+	{
+		return k ? E_USER : E_CONTEXT;
+	}
+	if (!next_alias(&p, alias))
+	{
+		*alias = 0;
+	}
+	snprintf(name, 57, "%s", u->name);
+	return 0;
+}
+
+/* Writes the id (9 bytes) and the name (57) of the first user with the alias. */
+int EXT_GetUserID(Ctx *ctx, const char *alias, char *id, char *name)
+{
+	Keys *k = KEYS(ctx);
+	for (int i = 0; k && i < k->n; i++)
+	{
+		if (has_alias(&k->user[i], alias))
+		{
+			memcpy(id, k->user[i].id, 9);
+			snprintf(name, 57, "%s", k->user[i].name);
+			return 0;
+		}
+	}
+	return k ? E_USER : E_CONTEXT;
+}
+
+int EXT_GetUserAliasListByID(Ctx *ctx, const char *id, void **p, int *n)
+{
+	Keys *k = KEYS(ctx);
+	User *u = k ? by_id(k, id) : NULL;
+	const char *at = u ? u->aliases : NULL;
+	char alias[246];
+	Buf b = { 0 };
+	if (!u)
+	{
+		return k ? E_USER : E_CONTEXT;
+	}
+	while (next_alias(&at, alias))
+	{
+		addz(&b, alias);
+	}
+	add(&b, "", 1);
+	return give(&b, p, n);
+}
+
+int EXT_GetUserIDListByAlias(Ctx *ctx, const char *alias, void **p, int *n)
+{
+	Keys *k = KEYS(ctx);
+	Buf b = { 0 };
+	if (!k)
+	{
+		return E_CONTEXT;
+	}
+	for (int i = 0; i < k->n; i++)
+	{
+		if (has_alias(&k->user[i], alias))
+		{
+			addz(&b, k->user[i].id);
+		}
+	}
+	if (!b.p)
+	{
+		return E_USER;
+	}
+	add(&b, "", 1);
+	return give(&b, p, n);
+}
