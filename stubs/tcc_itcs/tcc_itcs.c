@@ -436,3 +436,273 @@ int EXT_GetUserIDListByAlias(Ctx *ctx, const char *alias, void **p, int *n)
 	add(&b, "", 1);
 	return give(&b, p, n);
 }
+
+/*
+ * Signature container, the stand-in's own binary form: "SIGC", detached flag, data (none when detached),
+ * signatures: signer id (8), digest of the data and signer id (32), signed attributes, timestamps.
+ * Numbers are 4 bytes and strings a 4-byte length and the bytes, in the machine's order.
+ */
+typedef struct { unsigned char *pData; int DataLength; unsigned char *pResult; int ResultLength; } SignCtx;
+typedef struct { char *SignatureFile, *DataFile, *ResultFile; } AttachCtx;
+typedef struct { int SignaturesCount; void *pSigners; int SignersLength; } SignInfo;
+typedef struct { char uri[128], policy[128]; int64_t time; unsigned cert; } Stamp;
+typedef struct { char id[9]; unsigned char digest[32]; unsigned nattr, nts; char attr[8][64]; Stamp ts[8]; } Sig;
+typedef struct { unsigned detached, len, nsig; const unsigned char *data; Sig sig[16]; } Container;
+typedef struct { const unsigned char *p; size_t n, at; int bad; } Reader;
+
+static const unsigned char *take(Reader *r, size_t n)
+{
+	if (r->bad || n > r->n - r->at)
+	{
+		r->bad = 1;
+		return NULL;
+	}
+	r->at += n;
+	return r->p + r->at - n;
+}
+
+static void get(Reader *r, void *out, size_t n)
+{
+	const unsigned char *q = take(r, n);
+	if (q)
+	{
+		memcpy(out, q, n);
+	}
+}
+
+static unsigned get32(Reader *r)
+{
+	unsigned v = 0;
+	get(r, &v, 4);
+	return v;
+}
+
+static void getstr(Reader *r, char *s, unsigned size)
+{
+	unsigned n = get32(r);
+	const unsigned char *q = n < size ? take(r, n) : NULL;
+	r->bad |= !q;
+	n = q ? n : 0;
+	memcpy(s, q ? q : (const unsigned char *)"", n);
+	s[n] = 0;
+}
+
+static void put32(Buf *b, unsigned v)
+{
+	add(b, &v, 4);
+}
+
+static void putstr(Buf *b, const char *s)
+{
+	put32(b, strlen(s));
+	add(b, s, strlen(s));
+}
+
+static int64_t filetime(void)
+{
+	return ((int64_t)time(NULL) + 11644473600LL) * 10000000LL;
+}
+
+static int parse(const unsigned char *p, int n, Container *c)
+{
+	Reader r = { p, p && n > 0 ? n : 0, 0, 0 };
+	char magic[4] = "";
+	memset(c, 0, sizeof *c);
+	get(&r, magic, 4);
+	c->detached = get32(&r);
+	c->len = get32(&r);
+	c->data = take(&r, c->len);
+	c->nsig = get32(&r);
+	r.bad |= c->nsig > 16;
+	for (unsigned i = 0; i < c->nsig && !r.bad; i++)
+	{
+		Sig *s = &c->sig[i];
+		get(&r, s->id, 8);
+		get(&r, s->digest, 32);
+		s->nattr = get32(&r);
+		r.bad |= s->nattr > 8;
+		for (unsigned j = 0; j < s->nattr && !r.bad; j++)
+		{
+			getstr(&r, s->attr[j], 64);
+		}
+		s->nts = get32(&r);
+		r.bad |= s->nts > 8;
+		for (unsigned j = 0; j < s->nts && !r.bad; j++)
+		{
+			getstr(&r, s->ts[j].uri, 128);
+			getstr(&r, s->ts[j].policy, 128);
+			get(&r, &s->ts[j].time, 8);
+			s->ts[j].cert = get32(&r);
+		}
+	}
+	return r.bad || r.at != r.n || memcmp(magic, "SIGC", 4) ? E_FORMAT : 0;
+}
+
+static void emit(const Container *c, Buf *b)
+{
+	add(b, "SIGC", 4);
+	put32(b, c->detached);
+	put32(b, c->len);
+	add(b, c->data, c->len);
+	put32(b, c->nsig);
+	for (unsigned i = 0; i < c->nsig; i++)
+	{
+		const Sig *s = &c->sig[i];
+		add(b, s->id, 8);
+		add(b, s->digest, 32);
+		put32(b, s->nattr);
+		for (unsigned j = 0; j < s->nattr; j++)
+		{
+			putstr(b, s->attr[j]);
+		}
+		put32(b, s->nts);
+		for (unsigned j = 0; j < s->nts; j++)
+		{
+			putstr(b, s->ts[j].uri);
+			putstr(b, s->ts[j].policy);
+			add(b, &s->ts[j].time, 8);
+			put32(b, s->ts[j].cert);
+		}
+	}
+}
+
+/* Whether signature i's digest holds for the container's data. */
+static int holds(const Container *c, unsigned i)
+{
+	unsigned char d[32];
+	digest(c->data, c->len, c->sig[i].id, d);
+	return !memcmp(d, c->sig[i].digest, 32);
+}
+
+int EXT_Sign(Ctx *ctx, SignCtx *sc, void *reserved)
+{
+	Keys *k = KEYS(ctx);
+	Container c = { 0 };
+	Buf b = { 0 };
+	time_t now = time(NULL);
+	if (!k)
+	{
+		return E_CONTEXT;
+	}
+	c.len = sc->DataLength > 0 ? sc->DataLength : 0;
+	c.data = sc->pData;
+	c.nsig = 1;
+	memcpy(c.sig[0].id, k->own, 9);
+	digest(c.data, c.len, k->own, c.sig[0].digest);
+	c.sig[0].nattr = 2;
+	strcpy(c.sig[0].attr[0], "content-type=data");
+	strftime(c.sig[0].attr[1], 64, "signing-time=%Y%m%d%H%M%SZ", gmtime(&now));
+	emit(&c, &b);
+	sc->pResult = b.p;
+	sc->ResultLength = (int)b.n;
+	return 0;
+}
+
+/* Every signature's digest must hold; the data comes back in pResult. With view, prints what a dialog would show. */
+static int verify(Ctx *ctx, SignCtx *sc, int view, const char *title)
+{
+	Container c;
+	Buf b = { 0 };
+	int rc = KEYS(ctx) ? parse(sc->pData, sc->DataLength, &c) : E_CONTEXT;
+	if (rc)
+	{
+		return rc;
+	}
+	if (view)
+	{
+		printf("%s\n", title ? title : "");
+	}
+	for (unsigned i = 0; i < c.nsig; i++)
+	{
+		rc = holds(&c, i) ? rc : E_SIGNATURE;
+		if (view)
+		{
+			printf("  %s: %s\n", c.sig[i].id, holds(&c, i) ? "valid" : "invalid");
+		}
+	}
+	fflush(stdout);
+	if (rc)
+	{
+		return rc;
+	}
+	add(&b, c.data, c.len);
+	sc->pResult = b.p;
+	sc->ResultLength = (int)b.n;
+	return 0;
+}
+
+int EXT_VerifySign(Ctx *ctx, SignCtx *sc, void *reserved)
+{
+	return verify(ctx, sc, 0, NULL);
+}
+
+int EXT_VerifyViewSignResult(Ctx *ctx, SignCtx *sc, const char *title, void *reserved)
+{
+	return verify(ctx, sc, 1, title);
+}
+
+int EXT_GetSignInfo2(SignCtx *sc, SignInfo *info, int errLen, char *err)
+{
+	Container c;
+	Buf b = { 0 };
+	if (parse(sc->pData, sc->DataLength, &c))
+	{
+		return fail(E_FORMAT, err, errLen, "the data is not a signature container", NULL);
+	}
+	for (unsigned i = 0; i < c.nsig; i++)
+	{
+		addz(&b, c.sig[i].id);
+	}
+	add(&b, "", 1);
+	info->SignaturesCount = (int)c.nsig;
+	return give(&b, &info->pSigners, &info->SignersLength);
+}
+
+/* Attached container in SignatureFile: the data to DataFile, the detached container to ResultFile. */
+int EXT_DetachSignatureEx(AttachCtx *a, int errLen, char *err)
+{
+	Buf in = { 0 }, out = { 0 };
+	Container c;
+	int rc = readfile(a->SignatureFile, &in);
+	if (rc)
+	{
+		return fail(rc, err, errLen, "cannot read the signature file ", a->SignatureFile);
+	}
+	rc = parse(in.p, in.n, &c);
+	if (!rc)
+	{
+		rc = writefile(a->DataFile, c.data, c.len);
+		c.detached = 1;
+		c.len = 0;
+		emit(&c, &out);
+		rc = rc ? rc : writefile(a->ResultFile, out.p, out.n);
+	}
+	free(in.p);
+	free(out.p);
+	return rc ? fail(rc, err, errLen, texts[rc], NULL) : 0;
+}
+
+/* Detached container in SignatureFile and the data in DataFile: the attached container to ResultFile. */
+int EXT_AttachSignatureEx(AttachCtx *a, int errLen, char *err)
+{
+	Buf in = { 0 }, data = { 0 }, out = { 0 };
+	Container c;
+	int rc = readfile(a->SignatureFile, &in) || readfile(a->DataFile, &data) ? E_FILE : 0;
+	if (rc)
+	{
+		free(in.p);
+		return fail(rc, err, errLen, "cannot read the signature or the data file", NULL);
+	}
+	if (!(rc = parse(in.p, in.n, &c)))
+	{
+		c.detached = 0;
+		c.data = data.p;
+		c.len = data.n;
+		emit(&c, &out);
+		rc = writefile(a->ResultFile, out.p, out.n);
+	}
+	free(in.p);
+	free(data.p);
+	free(out.p);
+	return rc ? fail(rc, err, errLen, texts[rc], NULL) : 0;
+}
