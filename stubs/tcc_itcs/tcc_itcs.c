@@ -706,3 +706,234 @@ int EXT_AttachSignatureEx(AttachCtx *a, int errLen, char *err)
 	free(out.p);
 	return rc ? fail(rc, err, errLen, texts[rc], NULL) : 0;
 }
+
+/* Container edits, no context: signedDataSourceType 0 is the container as bytes. Each *ToFile writes its *ToBuffer's bytes. */
+typedef struct { int SignatureIndex, TimestampIndex; unsigned Status, CertificateStatus; int64_t Time; } StampResult;
+
+static int load(const unsigned char *d, int n, unsigned type, Container *c)
+{
+	return type ? E_SOURCE : parse(d, n, c);
+}
+
+static int to_buffer(int rc, Buf *b, void **p, int *n)
+{
+	if (rc)
+	{
+		free(b->p);
+		return rc;
+	}
+	return give(b, p, n);
+}
+
+static int to_file(int rc, Buf *b, const char *path)
+{
+	rc = rc ? rc : writefile(path, b->p, b->n);
+	free(b->p);
+	return rc;
+}
+
+/* Keeps signature i only, or (keep 0) all but signature i. */
+static int extract(const unsigned char *d, int n, unsigned type, int i, int keep, Buf *b)
+{
+	Container c;
+	int rc = load(d, n, type, &c);
+	if (!rc && (i < 0 || i >= (int)c.nsig))
+	{
+		rc = E_INDEX;
+	}
+	if (!rc)
+	{
+		if (keep)
+		{
+			c.sig[0] = c.sig[i];
+			c.nsig = 1;
+		}
+		else
+		{
+			memmove(&c.sig[i], &c.sig[i + 1], (c.nsig - i - 1) * sizeof c.sig[0]);
+			c.nsig--;
+		}
+		emit(&c, b);
+	}
+	return rc;
+}
+
+static int merge(const unsigned char *d, int n, unsigned type, const unsigned char *d2, int n2, unsigned type2, Buf *b)
+{
+	Container c, o;
+	int rc = load(d, n, type, &c);
+	rc = rc ? rc : load(d2, n2, type2, &o);
+	if (!rc && (c.detached != o.detached || c.len != o.len || memcmp(c.data, o.data, c.len)))
+	{
+		rc = E_DATA;
+	}
+	if (!rc && c.nsig + o.nsig > 16)
+	{
+		rc = E_FULL;
+	}
+	if (!rc)
+	{
+		memcpy(&c.sig[c.nsig], o.sig, o.nsig * sizeof o.sig[0]);
+		c.nsig += o.nsig;
+		emit(&c, b);
+	}
+	return rc;
+}
+
+static int remove_attribute(const unsigned char *d, int n, unsigned type, int i, int j, Buf *b)
+{
+	Container c;
+	Sig *s;
+	int rc = load(d, n, type, &c);
+	if (!rc && (i < 0 || i >= (int)c.nsig || j < 0 || j >= (int)c.sig[i].nattr))
+	{
+		rc = E_INDEX;
+	}
+	if (!rc)
+	{
+		s = &c.sig[i];
+		memmove(s->attr[j], s->attr[j + 1], (s->nattr - j - 1) * sizeof s->attr[0]);
+		s->nattr--;
+		emit(&c, b);
+	}
+	return rc;
+}
+
+/* Appends a timestamp to signature i, made by the stand-in itself: time now, the uri, policy and flag given. */
+static int add_stamp(const unsigned char *d, int n, unsigned type, unsigned i,
+	const char *uri, const char *policy, int cert, Buf *b)
+{
+	Container c;
+	Stamp *s;
+	int rc = load(d, n, type, &c);
+	if (!rc && i >= c.nsig)
+	{
+		rc = E_INDEX;
+	}
+	if (!rc && c.sig[i].nts == 8)
+	{
+		rc = E_FULL;
+	}
+	if (!rc)
+	{
+		s = &c.sig[i].ts[c.sig[i].nts++];
+		snprintf(s->uri, sizeof s->uri, "%s", uri ? uri : "");
+		snprintf(s->policy, sizeof s->policy, "%s", policy ? policy : "");
+		s->time = filetime();
+		s->cert = cert != 0;
+		emit(&c, b);
+	}
+	return rc;
+}
+
+int EXT_ExtractSingleSignatureAndSaveToBuffer(const unsigned char *d, int n, unsigned type, int i, void **p, int *size)
+{
+	Buf b = { 0 };
+	return to_buffer(extract(d, n, type, i, 1, &b), &b, p, size);
+}
+
+int EXT_ExtractSingleSignatureAndSaveToFile(const unsigned char *d, int n, unsigned type, int i, const char *path)
+{
+	Buf b = { 0 };
+	return to_file(extract(d, n, type, i, 1, &b), &b, path);
+}
+
+int EXT_DeleteSingleSignatureAndSaveToBuffer(const unsigned char *d, int n, unsigned type, int i, void **p, int *size)
+{
+	Buf b = { 0 };
+	return to_buffer(extract(d, n, type, i, 0, &b), &b, p, size);
+}
+
+int EXT_DeleteSingleSignatureAndSaveToFile(const unsigned char *d, int n, unsigned type, int i, const char *path)
+{
+	Buf b = { 0 };
+	return to_file(extract(d, n, type, i, 0, &b), &b, path);
+}
+
+int EXT_MergeSignaturesToBuffer(const unsigned char *d, int n, unsigned type,
+	const unsigned char *d2, int n2, unsigned type2, void **p, int *size)
+{
+	Buf b = { 0 };
+	return to_buffer(merge(d, n, type, d2, n2, type2, &b), &b, p, size);
+}
+
+int EXT_MergeSignaturesToFile(const unsigned char *d, int n, unsigned type,
+	const unsigned char *d2, int n2, unsigned type2, const char *path)
+{
+	Buf b = { 0 };
+	return to_file(merge(d, n, type, d2, n2, type2, &b), &b, path);
+}
+
+int EXT_RemoveAttributeAndSaveToBuffer(const unsigned char *d, int n, unsigned type, int i, int j, void **p, int *size)
+{
+	Buf b = { 0 };
+	return to_buffer(remove_attribute(d, n, type, i, j, &b), &b, p, size);
+}
+
+int EXT_RemoveAttributeAndSaveToFile(const unsigned char *d, int n, unsigned type, int i, int j, const char *path)
+{
+	Buf b = { 0 };
+	return to_file(remove_attribute(d, n, type, i, j, &b), &b, path);
+}
+
+int EXT_AddTimeStampAndSaveToBuffer(const unsigned char *d, int n, unsigned type, unsigned i,
+	const char *uri, const char *policy, int cert, void **p, int *size)
+{
+	Buf b = { 0 };
+	return to_buffer(add_stamp(d, n, type, i, uri, policy, cert, &b), &b, p, size);
+}
+
+int EXT_AddTimeStampAndSaveToFile(const unsigned char *d, int n, unsigned type, unsigned i,
+	const char *uri, const char *policy, int cert, const char *path)
+{
+	Buf b = { 0 };
+	return to_file(add_stamp(d, n, type, i, uri, policy, cert, &b), &b, path);
+}
+
+/* A result per timestamp: Status 0 when its signature's digest holds, CertificateStatus 0 when the TSA certificate is included. */
+int EXT_VerifyTimeStamps(const unsigned char *d, int n, unsigned type, void **results, int *count)
+{
+	Container c;
+	Buf b = { 0 };
+	int rc = load(d, n, type, &c);
+	if (rc)
+	{
+		return rc;
+	}
+	add(&b, "", 0);
+	for (unsigned i = 0; i < c.nsig; i++)
+	{
+		for (unsigned j = 0; j < c.sig[i].nts; j++)
+		{
+			StampResult r = { (int)i, (int)j, holds(&c, i) ? 0 : 1, c.sig[i].ts[j].cert ? 0 : 1, c.sig[i].ts[j].time };
+			add(&b, &r, sizeof r);
+		}
+	}
+	*results = b.p;
+	*count = (int)(b.n / sizeof(StampResult));
+	return 0;
+}
+
+/* The count, and a multi-string "<uri>;<policy>" per timestamp with its byte size. */
+int EXT_GetTimeStampsInfo(const unsigned char *d, int n, unsigned type, void **infos, int *count, int *size)
+{
+	Container c;
+	Buf b = { 0 };
+	char info[258];
+	int rc = load(d, n, type, &c);
+	if (rc)
+	{
+		return rc;
+	}
+	*count = 0;
+	for (unsigned i = 0; i < c.nsig; i++)
+	{
+		for (unsigned j = 0; j < c.sig[i].nts; j++, (*count)++)
+		{
+			snprintf(info, sizeof info, "%s;%s", c.sig[i].ts[j].uri, c.sig[i].ts[j].policy);
+			addz(&b, info);
+		}
+	}
+	add(&b, "", 1);
+	return give(&b, infos, size);
+}
