@@ -937,3 +937,130 @@ int EXT_GetTimeStampsInfo(const unsigned char *d, int n, unsigned type, void **i
 	add(&b, "", 1);
 	return give(&b, infos, size);
 }
+
+/* Certificates are the text "CERT <id> <name>"; the root of every chain is ROOT. Trust status 1: not trusted. */
+#define ROOT "CERT 00000000 Root"
+typedef struct { unsigned status; int64_t time; int len; char cert[256]; } Chain;
+
+/* The id of a certificate, or an error when the bytes are not one. */
+static int cert_id(const unsigned char *p, int n, char id[9])
+{
+	if (!p || n < 14 || n > 255 || memcmp(p, "CERT ", 5) || p[13] != ' ')
+	{
+		return E_CERT;
+	}
+	snprintf(id, 9, "%.8s", (const char *)p + 5);
+	return 0;
+}
+
+static unsigned trust(Keys *k, const char *id)
+{
+	return by_id(k, id) || !strcmp(id, "00000000") ? 0 : 1;
+}
+
+/* "<kind> <own id> <own name>" in library memory. */
+static int own_text(Ctx *ctx, const char *kind, void **p, int *n)
+{
+	Keys *k = KEYS(ctx);
+	User *u = k ? by_id(k, k->own) : NULL;
+	char text[128];
+	Buf b = { 0 };
+	if (!k)
+	{
+		return E_CONTEXT;
+	}
+	add(&b, text, snprintf(text, sizeof text, "%s %s %s", kind, k->own, u ? u->name : ""));
+	return give(&b, p, n);
+}
+
+int EXT_GetCurrentCertificate(Ctx *ctx, void **p, int *n)
+{
+	return own_text(ctx, "CERT", p, n);
+}
+
+int EXT_CreateNewCertRequest(Ctx *ctx, void **p, int *n)
+{
+	return !p || !n ? (KEYS(ctx) ? 0 : E_CONTEXT) : own_text(ctx, "REQ", p, n);
+}
+
+int EXT_VerifyCertificate(Ctx *ctx, const unsigned char *p, int n, unsigned *status)
+{
+	Keys *k = KEYS(ctx);
+	char id[9];
+	int rc = k ? cert_id(p, n, id) : E_CONTEXT;
+	if (!rc)
+	{
+		*status = trust(k, id);
+	}
+	return rc;
+}
+
+/* Prints the certificate in place of the dialog. */
+int EXT_ViewEncodedCertificate(Ctx *ctx, const unsigned char *p, int n)
+{
+	char id[9];
+	int rc = KEYS(ctx) ? cert_id(p, n, id) : E_CONTEXT;
+	if (!rc)
+	{
+		printf("Certificate: %.*s\n", n, (const char *)p);
+		fflush(stdout);
+	}
+	return rc;
+}
+
+/* The chain: the certificate, then the root; its status is the certificate's, checked now. */
+int EXT_CreateCertChain(Ctx *ctx, const unsigned char *p, int n, unsigned options, void **chain)
+{
+	Keys *k = KEYS(ctx);
+	char id[9];
+	Chain *ch;
+	int rc = k ? cert_id(p, n, id) : E_CONTEXT;
+	if (rc)
+	{
+		return rc;
+	}
+	ch = calloc(1, sizeof *ch);
+	ch->status = trust(k, id);
+	ch->time = filetime();
+	ch->len = n;
+	memcpy(ch->cert, p, n);
+	*chain = ch;
+	return 0;
+}
+
+int EXT_CloseCertChain(void *chain)
+{
+	free(chain);
+	return 0;
+}
+
+int EXT_CertChainCommonInfo(Chain *ch, unsigned *status, int64_t *time, int *count)
+{
+	if (!ch)
+	{
+		return E_ARG;
+	}
+	*status = ch->status;
+	*time = ch->time;
+	*count = 2;
+	return 0;
+}
+
+/* Element i's status and a copy of its certificate in library memory; no CRL. */
+int EXT_CertChainElement(Chain *ch, int i, unsigned *status, void **cert, int *certSize, void **crl, int *crlSize)
+{
+	Buf b = { 0 };
+	if (!ch)
+	{
+		return E_ARG;
+	}
+	if (i < 0 || i > 1)
+	{
+		return E_INDEX;
+	}
+	*status = i ? 0 : ch->status;
+	add(&b, i ? ROOT : ch->cert, i ? strlen(ROOT) : (size_t)ch->len);
+	*crl = NULL;
+	*crlSize = 0;
+	return give(&b, cert, certSize);
+}
