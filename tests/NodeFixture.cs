@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using Lantevan.VipNetSdk.Internal.Native;
 using Lantevan.VipNetSdk.Internal.Native.Types;
@@ -56,6 +57,16 @@ namespace Lantevan.VipNetSdk.Tests
 			{
 				return Encoding.UTF8.GetString(buffer.ReadData());
 			}
+		}
+
+		/// <summary>
+		/// A copy of the bytes in library memory, as input for the library.
+		/// </summary>
+		internal static NativeBuffer Block(byte[] data)
+		{
+			var block = new NativeBuffer { Ptr = NativeApi.AllocMemory(data.Length), Size = data.Length };
+			Marshal.Copy(data, 0, block.Ptr, data.Length);
+			return block;
 		}
 
 		internal UserContextInternal Open()

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Text;
 using Lantevan.VipNetSdk.Internal.Native;
 using Lantevan.VipNetSdk.Internal.Native.Types;
@@ -23,9 +22,8 @@ namespace Lantevan.VipNetSdk.Tests
 		/// </summary>
 		internal static SignContextInternal Input(byte[] data)
 		{
-			var context = new SignContextInternal { pData = NativeApi.AllocMemory(data.Length), DataLength = data.Length };
-			Marshal.Copy(data, 0, context.pData, data.Length);
-			return context;
+			var block = NodeFixture.Block(data);
+			return new SignContextInternal { pData = block.Ptr, DataLength = block.Size };
 		}
 
 		/// <summary>

@@ -1064,3 +1064,121 @@ int EXT_CertChainElement(Chain *ch, int i, unsigned *status, void **cert, int *c
 	*crlSize = 0;
 	return give(&b, cert, certSize);
 }
+
+/* Encrypted form: "ENCR", sender id (8), receiver count (4), receiver ids (8 each), the data under the keystream. */
+typedef struct
+{
+	unsigned char *pInputData; int InputDataLength; unsigned char *pOutputData; int OutputDataLength;
+	char *pReceivers; int ReceiversLength;
+} CryptoCtx;
+
+/* The stand-in's plain keystream, seeded by the sender id; applying it twice gives the data back. */
+static void keystream(const char *sender, unsigned char *p, size_t n)
+{
+	uint64_t s = 0x9e3779b97f4a7c15ULL;
+	for (int i = 0; i < 8; i++)
+	{
+		s = (s ^ (unsigned char)sender[i]) * 0x100000001b3ULL;
+	}
+	for (size_t i = 0; i < n; i++)
+	{
+		s ^= s << 13;
+		s ^= s >> 7;
+		s ^= s << 17;
+		p[i] ^= (unsigned char)(s >> 24);
+	}
+}
+
+/* Reads the sender, the receivers and where the data starts. */
+static int open_crypt(CryptoCtx *cc, char sender[9], unsigned *count, const unsigned char **ids, Reader *r)
+{
+	char magic[4] = "";
+	r->p = cc->pInputData;
+	r->n = cc->pInputData && cc->InputDataLength > 0 ? cc->InputDataLength : 0;
+	get(r, magic, 4);
+	get(r, sender, 8);
+	sender[8] = 0;
+	*count = get32(r);
+	*ids = take(r, (size_t)*count * 8);
+	return r->bad || memcmp(magic, "ENCR", 4) ? E_CRYPT : 0;
+}
+
+int EXT_Encrypt(Ctx *ctx, CryptoCtx *cc, void *reserved)
+{
+	Keys *k = KEYS(ctx);
+	const char *p = cc->pReceivers, *end = p ? p + cc->ReceiversLength : p;
+	unsigned count = 0;
+	Buf b = { 0 };
+	if (!k)
+	{
+		return E_CONTEXT;
+	}
+	add(&b, "ENCR", 4);
+	add(&b, k->own, 8);
+	put32(&b, 0);
+	for (; p < end && *p; p += strlen(p) + 1, count++)
+	{
+		if (!by_id(k, p))
+		{
+			free(b.p);
+			return E_USER;
+		}
+		add(&b, p, 8);
+	}
+	if (!count)
+	{
+		free(b.p);
+		return E_RECEIVER;
+	}
+	memcpy(b.p + 12, &count, 4);
+	add(&b, cc->pInputData, cc->InputDataLength > 0 ? cc->InputDataLength : 0);
+	keystream(k->own, b.p + 16 + count * 8, b.n - 16 - count * 8);
+	return give(&b, (void **)&cc->pOutputData, &cc->OutputDataLength);
+}
+
+/* The own id must be a receiver; the output is the data. */
+int EXT_Decrypt(Ctx *ctx, CryptoCtx *cc, void *reserved)
+{
+	Keys *k = KEYS(ctx);
+	Reader r = { 0 };
+	char sender[9];
+	unsigned count, i;
+	const unsigned char *ids;
+	Buf b = { 0 };
+	int rc = k ? open_crypt(cc, sender, &count, &ids, &r) : E_CONTEXT;
+	if (rc)
+	{
+		return rc;
+	}
+	for (i = 0; i < count && memcmp(ids + i * 8, k->own, 8); i++)
+	{
+	}
+	if (i == count)
+	{
+		return E_NOTRECEIVER;
+	}
+	add(&b, r.p + r.at, r.n - r.at);
+	keystream(sender, b.p, b.n);
+	return give(&b, (void **)&cc->pOutputData, &cc->OutputDataLength);
+}
+
+int EXT_GetReceivers(Ctx *ctx, CryptoCtx *cc)
+{
+	Reader r = { 0 };
+	char sender[9], id[9];
+	unsigned count;
+	const unsigned char *ids;
+	Buf b = { 0 };
+	int rc = KEYS(ctx) ? open_crypt(cc, sender, &count, &ids, &r) : E_CONTEXT;
+	if (rc)
+	{
+		return rc;
+	}
+	for (unsigned i = 0; i < count; i++)
+	{
+		snprintf(id, sizeof id, "%.8s", (const char *)ids + i * 8);
+		addz(&b, id);
+	}
+	add(&b, "", 1);
+	return give(&b, (void **)&cc->pReceivers, &cc->ReceiversLength);
+}
