@@ -1182,3 +1182,158 @@ int EXT_GetReceivers(Ctx *ctx, CryptoCtx *cc)
 	add(&b, "", 1);
 	return give(&b, (void **)&cc->pReceivers, &cc->ReceiversLength);
 }
+
+/* Transport module: envelopes are files "ENVELOPE <sender> <receiver> <file name>\n<contents>"; queues are mftp/<id>/. */
+typedef struct { char *SourceFile, *ReceiverId, *EnvelopeFile; } PackCtx;
+typedef struct { char *EnvelopeFile, *TargetFolder; } UnpackCtx;
+
+static int mftp_running;
+
+/* The receiver and file name of an envelope, and where its contents start. */
+static int envelope(const Buf *b, char receiver[9], char name[256], size_t *body)
+{
+	const char *nl = b->p ? memchr(b->p, '\n', b->n) : NULL;
+	char head[300];
+	if (!nl || nl - (const char *)b->p >= (int)sizeof head)
+	{
+		return E_ENVELOPE;
+	}
+	snprintf(head, sizeof head, "%.*s", (int)(nl - (const char *)b->p), (const char *)b->p);
+	*body = nl - (const char *)b->p + 1;
+	return sscanf(head, "ENVELOPE %*8s %8s %255[^\n]", receiver, name) != 2 || strchr(name, '/') ? E_ENVELOPE : 0;
+}
+
+int EXT_CallMftp(Ctx *ctx, void *parentWindow, void *unused, int errLen, char *err)
+{
+	if (!KEYS(ctx))
+	{
+		return fail(E_CONTEXT, err, errLen, "the user context is not open", NULL);
+	}
+	mftp_running = 1;
+	return 0;
+}
+
+int EXT_CloseMftp(Ctx *ctx, void *unused, int errLen, char *err)
+{
+	if (!KEYS(ctx))
+	{
+		return fail(E_CONTEXT, err, errLen, "the user context is not open", NULL);
+	}
+	if (!mftp_running)
+	{
+		return fail(E_MFTP, err, errLen, "the transport module was not started", NULL);
+	}
+	mftp_running = 0;
+	return 0;
+}
+
+int EXT_PackEnvelope(Ctx *ctx, PackCtx *pc, void *reserved)
+{
+	Keys *k = KEYS(ctx);
+	Buf in = { 0 }, out = { 0 };
+	char head[300];
+	const char *name;
+	int rc = !k ? E_CONTEXT : !by_id(k, pc->ReceiverId) ? E_USER : readfile(pc->SourceFile, &in);
+	if (!rc)
+	{
+		name = strrchr(pc->SourceFile, '/');
+		add(&out, head, snprintf(head, sizeof head, "ENVELOPE %s %s %.255s\n", k->own, pc->ReceiverId,
+			name ? name + 1 : pc->SourceFile));
+		add(&out, in.p, in.n);
+		rc = writefile(pc->EnvelopeFile, out.p, out.n);
+	}
+	free(in.p);
+	free(out.p);
+	return rc;
+}
+
+/* Moves each envelope of the folder to mftp/<receiver>/. */
+int EXT_SendEnvelope(Ctx *ctx, const char *folder)
+{
+	DIR *d;
+	struct dirent *e;
+	char from[4096], to[4096], receiver[9], name[256];
+	size_t body;
+	int rc = !KEYS(ctx) ? E_CONTEXT : !mftp_running ? E_MFTP : 0;
+	if (rc || !folder || !(d = opendir(folder)))
+	{
+		return rc ? rc : E_FILE;
+	}
+	mkdir("mftp", 0777);
+	while (!rc && (e = readdir(d)))
+	{
+		Buf b = { 0 };
+		snprintf(from, sizeof from, "%s/%s", folder, e->d_name);
+		if (e->d_name[0] == '.')
+		{
+			continue;
+		}
+		rc = readfile(from, &b);
+		rc = rc ? rc : envelope(&b, receiver, name, &body);
+		free(b.p);
+		if (!rc)
+		{
+			snprintf(to, sizeof to, "mftp/%s", receiver);
+			mkdir(to, 0777);
+			snprintf(to, sizeof to, "mftp/%s/%s", receiver, e->d_name);
+			rc = rename(from, to) ? E_FILE : 0;
+		}
+	}
+	closedir(d);
+	return rc;
+}
+
+/* Moves the own user's envelopes from mftp/<own id>/ to outFolder; their names as a multi-string. */
+int EXT_GetReceivedEnvelope(Ctx *ctx, const char *outFolder, unsigned flags, void **names, int *size)
+{
+	Keys *k = KEYS(ctx);
+	DIR *d;
+	struct dirent *e;
+	char queue[32], from[4096], to[4096];
+	Buf b = { 0 };
+	int rc = !k ? E_CONTEXT : !mftp_running ? E_MFTP : 0;
+	if (rc)
+	{
+		return rc;
+	}
+	snprintf(queue, sizeof queue, "mftp/%s", k->own);
+	add(&b, "", 0);
+	if ((d = opendir(queue)))
+	{
+		while (!rc && (e = readdir(d)))
+		{
+			snprintf(from, sizeof from, "%s/%s", queue, e->d_name);
+			snprintf(to, sizeof to, "%s/%s", outFolder ? outFolder : ".", e->d_name);
+			if (e->d_name[0] != '.')
+			{
+				rc = rename(from, to) ? E_FILE : 0;
+				addz(&b, e->d_name);
+			}
+		}
+		closedir(d);
+	}
+	add(&b, "", 1);
+	return to_buffer(rc, &b, names, size);
+}
+
+/* Writes the envelope's file into TargetFolder; the envelope must be for the own user. */
+int EXT_UnpackEnvelope(Ctx *ctx, UnpackCtx *uc, void *reserved)
+{
+	Keys *k = KEYS(ctx);
+	Buf b = { 0 };
+	char receiver[9], name[256], path[4096];
+	size_t body;
+	int rc = k ? readfile(uc->EnvelopeFile, &b) : E_CONTEXT;
+	rc = rc ? rc : envelope(&b, receiver, name, &body);
+	if (!rc && strcmp(receiver, k->own))
+	{
+		rc = E_NOTRECEIVER;
+	}
+	if (!rc)
+	{
+		snprintf(path, sizeof path, "%s/%s", uc->TargetFolder ? uc->TargetFolder : ".", name);
+		rc = writefile(path, b.p + body, b.n - body);
+	}
+	free(b.p);
+	return rc;
+}
