@@ -7,15 +7,20 @@ namespace Lantevan.VipNetSdk
 	/// </summary>
 	public class ExceptionWithCode : Exception
 	{
+		private readonly int code;
+
 		public ExceptionWithCode(int code, string message)
 			: base(message)
 		{
-			Code = code;
+			this.code = code;
 		}
 
 		/// <summary>
 		/// Код ошибки, возвращённый библиотекой.
 		/// </summary>
-		public int Code { get; }
+		public int Code
+		{
+			get { return code; }
+		}
 	}
 }

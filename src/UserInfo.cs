@@ -5,17 +5,32 @@ namespace Lantevan.VipNetSdk
 	/// </summary>
 	public class UserInfo
 	{
+		private readonly string userId;
+
+		private readonly string userName;
+
+		private readonly string userAlias;
+
 		public UserInfo(string userId, string userName, string userAlias)
 		{
-			UserId = userId;
-			UserName = userName;
-			UserAlias = userAlias;
+			this.userId = userId;
+			this.userName = userName;
+			this.userAlias = userAlias;
 		}
 
-		public string UserId { get; }
+		public string UserId
+		{
+			get { return userId; }
+		}
 
-		public string UserName { get; }
+		public string UserName
+		{
+			get { return userName; }
+		}
 
-		public string UserAlias { get; }
+		public string UserAlias
+		{
+			get { return userAlias; }
+		}
 	}
 }

@@ -23,6 +23,10 @@ namespace Lantevan.VipNetSdk.Tests
 
 		private readonly string previousFolder = Directory.GetCurrentDirectory();
 
+		public readonly string Folder;
+
+		internal readonly UserContextInternal Context;
+
 		public NodeFixture()
 		{
 			Folder = Path.Combine(Path.GetTempPath(), "tcc-node-" + Guid.NewGuid().ToString("N"));
@@ -33,10 +37,6 @@ namespace Lantevan.VipNetSdk.Tests
 				new PathNames { KeysFolder = Folder }, KeySetDistributiveUnpackOptions.None);
 			Context = Open();
 		}
-
-		public string Folder { get; }
-
-		internal UserContextInternal Context { get; }
 
 		/// <summary>
 		/// A key set distributive of both users; they share the alias "office".
