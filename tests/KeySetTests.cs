@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using Lantevan.VipNetSdk.Internal.Native;
 using Lantevan.VipNetSdk.Internal.Native.Types;
 using Xunit;
