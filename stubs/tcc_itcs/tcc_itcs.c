@@ -481,9 +481,15 @@ static void getstr(Reader *r, char *s, unsigned size)
 {
 	unsigned n = get32(r);
 	const unsigned char *q = n < size ? take(r, n) : NULL;
-	r->bad |= !q;
-	n = q ? n : 0;
-	memcpy(s, q ? q : (const unsigned char *)"", n);
+	if (q)
+	{
+		memcpy(s, q, n);
+	}
+	else
+	{
+		r->bad = 1;
+		n = 0;
+	}
 	s[n] = 0;
 }
 
