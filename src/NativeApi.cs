@@ -540,8 +540,7 @@ namespace Lantevan.VipNetSdk.Internal.Native
 			var resultCode = EXT_CertChainElement(hChain, index, out element.CertificateTrustStutus,
 				out element.EncodedCertificate.Ptr, out element.EncodedCertificate.Size,
 				out element.EncodedCrlContext.Ptr, out element.EncodedCrlContext.Size);
-			CheckResultCodeWithException(resultCode,
-				(UserContextInternal)null, "[NativeApi.GetCertificateChainElement]");
+			CheckResultCodeWithException(resultCode, null, "[NativeApi.GetCertificateChainElement]");
 			return element;
 		}
 
@@ -1313,7 +1312,7 @@ namespace Lantevan.VipNetSdk.Internal.Native
 			// the library's description.
 			var error = new StringBuilder(ErrorBufferSize);
 			var resultCode = EXT_UnpackDistribKeySet(keySetDistributivePath, targetPathNames,
-				(uint)unpackOptions, (uint)ErrorBufferSize, error);
+				(uint)unpackOptions, ErrorBufferSize, error);
 			CheckResultCodeWithException(resultCode, null,
 				"[NativeApi.UnpackKeySetDistributive]" + error);
 		}
