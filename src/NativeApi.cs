@@ -327,13 +327,13 @@ namespace Lantevan.VipNetSdk.Internal.Native
 		/// </summary>
 		public static unsafe uint VerifyCertificate(UserContextInternal userContext, byte[] encodedCertificate)
 		{
-			int encodedCertSize = encodedCertificate != null ? encodedCertificate.Length : 0;
 			fixed (byte* p = encodedCertificate)
 			{
 				// The verification status is returned only after the result code check passes. On
 				// failure the method throws instead of returning.
 				uint certificateVerificationResult;
-				var resultCode = EXT_VerifyCertificate(userContext, p, encodedCertSize, out certificateVerificationResult);
+				var resultCode = EXT_VerifyCertificate(userContext, p, Length(encodedCertificate),
+					out certificateVerificationResult);
 				CheckResultCodeWithException(resultCode, userContext, "[NativeApi.VerifyCertificate]");
 
 				return certificateVerificationResult;
@@ -415,8 +415,7 @@ namespace Lantevan.VipNetSdk.Internal.Native
 				// bytes before the using block disposes the buffer.
 				var resultCode = EXT_CreateNewCertRequest(userContext, ref encodedCert.Ptr, ref encodedCert.Size);
 				CheckResultCodeWithException(resultCode, userContext, "[NativeApi.CreateNewCertificateRequest]");
-				var encodedCertInfo = encodedCert.ReadData();
-				return encodedCertInfo;
+				return encodedCert.ReadData();
 			}
 		}
 
@@ -939,10 +938,7 @@ namespace Lantevan.VipNetSdk.Internal.Native
 			var resultCode = EXT_GetUserAlias(userContext, userId, userAliasBuffer, userNameBuffer);
 			CheckResultCodeWithException(resultCode, userContext, "[NativeApi.GetUserInfo]");
 
-			var userName = userNameBuffer.ToString();
-			var userAlias = userAliasBuffer.ToString();
-			var userInfo = new UserInfo(userId, userName, userAlias);
-			return userInfo;
+			return new UserInfo(userId, userNameBuffer.ToString(), userAliasBuffer.ToString());
 		}
 
 		/// <summary>
@@ -970,10 +966,7 @@ namespace Lantevan.VipNetSdk.Internal.Native
 			var resultCode = EXT_GetUserID(userContext, userAlias, userIdBuffer, userNameBuffer);
 			CheckResultCodeWithException(resultCode, userContext, "[NativeApi.GetUserID]");
 
-			var userName = userNameBuffer.ToString();
-			var userId = userIdBuffer.ToString();
-			var userInfo = new UserInfo(userId, userName, userAlias);
-			return userInfo;
+			return new UserInfo(userIdBuffer.ToString(), userNameBuffer.ToString(), userAlias);
 		}
 
 		/// <summary>
@@ -1327,12 +1320,7 @@ namespace Lantevan.VipNetSdk.Internal.Native
 		/// <param name="array">Массив байт.</param>
 		private static int Length(byte[] array)
 		{
-			var length = 0;
-			if (array != null)
-			{
-				length = array.Length;
-			}
-			return length;
+			return array != null ? array.Length : 0;
 		}
 
 		#endregion
@@ -1428,9 +1416,7 @@ namespace Lantevan.VipNetSdk.Internal.Native
 			}
 			var errorDescription = new StringBuilder(bufSize);
 			EXT_GetErrorDefinition(errorCode, errorDescription, ref bufSize);
-			var message = errorDescription.ToString();
-
-			return message;
+			return errorDescription.ToString();
 		}
 
 		#endregion
