@@ -997,14 +997,14 @@ namespace Lantevan.VipNetSdk.Internal.Native
 		/// </summary>
 		/// <param name="context">Контекст М:User.</param>
 		/// <param name="userAlias">Псевдоним пользвателя.</param>
-		/// <param name="userAliasListPtr">Ссылка на буфер с списком іденнтификаторов.</param>
-		/// <param name="userAliasListMemorySize">Размер буфера.</param>
+		/// <param name="userIdListPtr">Ссылка на буфер с списком іденнтификаторов.</param>
+		/// <param name="userIdListMemorySize">Размер буфера.</param>
 		[DllImport(TccItcs, EntryPoint = @"EXT_GetUserIDListByAlias")]
 		private static extern int EXT_GetUserIDListByAlias(
 			[MarshalAs(UnmanagedType.LPStruct)] UserContextInternal context,
 			string userAlias,
-			out IntPtr userAliasListPtr,
-			out int userAliasListMemorySize);
+			out IntPtr userIdListPtr,
+			out int userIdListMemorySize);
 
 		public static NativeBuffer GetUserIdListByAlias(UserContextInternal userContext, string userAlias)
 		{
@@ -1214,12 +1214,12 @@ namespace Lantevan.VipNetSdk.Internal.Native
 		/// </summary>
 		/// <param name="pContext">Контекст М:User.</param>
 		/// <param name="buffer">буфер для случайной последовательности.</param>
-		/// <param name="sizeOfRandomNaumber">Размер последовательности случайных байт.</param>
+		/// <param name="sizeOfRandomNumber">Размер последовательности случайных байт.</param>
 		[DllImport(TccItcs, EntryPoint = @"EXT_GenRandom")]
 		private static extern int EXT_GenRandom(
 			[MarshalAs(UnmanagedType.LPStruct)] UserContextInternal pContext,
 			[MarshalAs(UnmanagedType.LPArray)] byte[] buffer,
-			int sizeOfRandomNaumber);
+			int sizeOfRandomNumber);
 
 		/// <summary>
 		/// The array is allocated at the requested size and filled in place. A negative size throws
@@ -1337,7 +1337,7 @@ namespace Lantevan.VipNetSdk.Internal.Native
 		[DllImport(TccItcs, EntryPoint = @"EXT_GetSignInfo2")]
 		private static extern int EXT_GetSignInfo2(
 		   [MarshalAs(UnmanagedType.LPStruct)] SignContextInternal pSignContext,
-		   [MarshalAs(UnmanagedType.LPStruct)] SignatureInfoInternal signatureContext,
+		   [MarshalAs(UnmanagedType.LPStruct)] SignatureInfoInternal pSignatureInfo,
 		   [In] int errorBufferLength,
 		   [In, Out] StringBuilder errorBuffer);
 
@@ -1381,7 +1381,7 @@ namespace Lantevan.VipNetSdk.Internal.Native
 				return;
 			}
 
-			var errorMessage = GetErrorDesription(errorCode);
+			var errorMessage = GetErrorDescription(errorCode);
 			var clientErrorMessage = String.Empty;
 			// The provider message is read only when a context was passed and its pProviderError
 			// pointer is non-zero. Callers that pass null, such as chain and signature-container
@@ -1404,7 +1404,7 @@ namespace Lantevan.VipNetSdk.Internal.Native
 		/// </summary>
 		/// <param name="errorCode"></param>
 		/// <returns></returns>
-		private static string GetErrorDesription(int errorCode)
+		private static string GetErrorDescription(int errorCode)
 		{
 			int bufSize = 0;
 			EXT_GetErrorDefinition(errorCode, null, ref bufSize);
