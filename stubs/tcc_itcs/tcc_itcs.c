@@ -620,10 +620,11 @@ static int verify(Ctx *ctx, SignCtx *sc, int view, const char *title)
 	}
 	for (unsigned i = 0; i < c.nsig; i++)
 	{
-		rc = holds(&c, i) ? rc : E_SIGNATURE;
+		int ok = holds(&c, i);
+		rc = ok ? rc : E_SIGNATURE;
 		if (view)
 		{
-			printf("  %s: %s\n", c.sig[i].id, holds(&c, i) ? "valid" : "invalid");
+			printf("  %s: %s\n", c.sig[i].id, ok ? "valid" : "invalid");
 		}
 	}
 	fflush(stdout);
@@ -909,9 +910,10 @@ int EXT_VerifyTimeStamps(const unsigned char *d, int n, unsigned type, void **re
 	add(&b, "", 0);
 	for (unsigned i = 0; i < c.nsig; i++)
 	{
+		unsigned status = holds(&c, i) ? 0 : 1;
 		for (unsigned j = 0; j < c.sig[i].nts; j++)
 		{
-			StampResult r = { (int)i, (int)j, holds(&c, i) ? 0 : 1, c.sig[i].ts[j].cert ? 0 : 1, c.sig[i].ts[j].time };
+			StampResult r = { (int)i, (int)j, status, c.sig[i].ts[j].cert ? 0 : 1, c.sig[i].ts[j].time };
 			add(&b, &r, sizeof r);
 		}
 	}
